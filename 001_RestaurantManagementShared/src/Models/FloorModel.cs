@@ -1,4 +1,5 @@
 using SQLite;
+using RestaurantManagement.Shared;
 
 namespace RestaurantManagement.Shared.Models;
 

@@ -86,6 +86,10 @@ public class CreateOrderModel
     /// Optional client-chosen id for the request.
     /// </summary>
     public string? RequestId { get; set; }
+    /// <summary>
+    /// Local id of an order queued offline, so the server can spot a second upload of it.
+    /// </summary>
+    public string? ExternalOrderId { get; set; }
     public int?    TableId   { get; set; }
     /// <summary>
     /// Set when the order is paid at creation time; Checkout then carries the charges.
@@ -98,6 +102,14 @@ public class CreateOrderModel
     public CheckoutOrderModel? Checkout { get; set; }
 
     public List<CreateOrderItemModel> OrderItems { get; set; } = [];
+}
+
+public class CreateOrderItemModel
+{
+    public int    MenuItemId          { get; set; }
+    public int    Quantity            { get; set; }
+    public bool   IsFoc               { get; set; }
+    public string SpecialInstructions { get; set; } = string.Empty;
 }
 
 public class CheckoutOrderModel

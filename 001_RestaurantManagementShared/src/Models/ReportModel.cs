@@ -104,3 +104,61 @@ public class WaiterKpiModel
     public int     TablesServed { get; set; }
     public decimal Revenue      { get; set; }
 }
+
+/// <summary>
+/// Create and edit share this model; ExpectedQuantity is the stock the editor saw, null on create.
+/// </summary>
+public class UpdateInventoryModel
+{
+    public decimal? ExpectedQuantity { get; set; }
+    public string  Name            { get; set; } = string.Empty;
+    public decimal Quantity        { get; set; }
+    public string  Unit            { get; set; } = string.Empty;
+    public decimal MinimumQuantity { get; set; }
+    public decimal CostPrice       { get; set; }
+    public string  Barcode         { get; set; } = string.Empty;
+    public bool    ShowOnMenu      { get; set; }
+    public decimal SellingPrice    { get; set; }
+    public int?    MenuCategoryId  { get; set; }
+    public string  ImageUrl        { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// One menu item's sales over today's business day.
+/// </summary>
+public class DailyMenuTotalModel
+{
+    public string  MenuItemName { get; set; } = string.Empty;
+    public int     Quantity     { get; set; }
+    public decimal TotalAmount  { get; set; }
+}
+
+public class TodaySoldMenuItemModel
+{
+    public string  MenuItemName { get; set; } = string.Empty;
+    public int     Quantity     { get; set; }
+    public decimal Sales        { get; set; }
+}
+
+/// <summary>
+/// A printable table of the menu items sold on Date: one header row in Columns, cells in Rows.
+/// </summary>
+public class SoldMenuReportModel
+{
+    public string Date { get; set; } = string.Empty;
+    public List<string> Columns { get; set; } = [];
+    public List<List<string>> Rows { get; set; } = [];
+
+    /// <summary>
+    /// The shop, date and currency come first, then the columns and rows; cells holding a comma,
+    /// quote or line break are quoted.
+    /// </summary>
+    public string ToCsv(string shopName, string currency)
+    {
+        static string Cell(string value) =>
+            value.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
+        var lines = new List<IEnumerable<string>> { new[] { shopName }, new[] { "Date", Date }, new[] { "Currency", currency }, Columns };
+        lines.AddRange(Rows);
+        return string.Join("\r\n", lines.Select(line => string.Join(",", line.Select(Cell)))) + "\r\n";
+    }
+}

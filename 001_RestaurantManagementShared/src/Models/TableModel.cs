@@ -42,3 +42,15 @@ public class CreateTableModel
     /// </summary>
     public int FloorId     { get; set; } = 1; // Default Floor
 }
+
+/// <summary>
+/// Status changes and table edits share this model; fields a call does not use keep defaults.
+/// </summary>
+public class UpdateTableModel
+{
+    public int    TableNumber { get; set; }
+    public string Name        { get; set; } = string.Empty;
+    public int    Capacity    { get; set; }
+    public int    FloorId     { get; set; }
+    public string Status      { get; set; } = string.Empty;
+}

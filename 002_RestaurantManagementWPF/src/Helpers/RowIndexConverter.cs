@@ -47,5 +47,13 @@ namespace RestaurantManagement.WPF.Helpers
         {
             throw new NotSupportedException();
         }
+
+        private static T? FindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            var parent = System.Windows.Media.VisualTreeHelper.GetParent(child);
+            while (parent != null && parent is not T)
+                parent = System.Windows.Media.VisualTreeHelper.GetParent(parent);
+            return parent as T;
+        }
     }
 }

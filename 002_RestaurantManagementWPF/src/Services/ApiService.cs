@@ -57,6 +57,11 @@ public class ApiService
     /// Trailing slash trimmed so the value can prefix a path or form part of the submission key,
     /// with the same server always giving the same text.
     /// </summary>
+    /// <summary>
+    /// The client with the shop and session handlers, for callers that post raw requests.
+    /// </summary>
+    public HttpClient HttpClient => _httpClient;
+
     public string BaseAddress => _httpClient.BaseAddress?.ToString().TrimEnd('/') ?? "https://restaurant-api.example";
 
     public async Task<DashboardModel?> GetDashboardAsync()

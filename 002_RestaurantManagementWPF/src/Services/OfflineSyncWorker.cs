@@ -77,7 +77,7 @@ public class OfflineSyncWorker
                             // table has an active order, this one is treated as synced.
                             if (raceText.Contains("idx_orders_no_duplicate_active_table_order", StringComparison.OrdinalIgnoreCase))
                             {
-                                var existing = await _api.HttpClient.GetFromJsonAsync<SalesOrderModel>("api/sales/orders/active/" + order.TableId, ct);
+                                var existing = await _api.HttpClient.GetFromJsonAsync<OrderModel>("api/sales/orders/active/" + order.TableId, ct);
                                 if (existing?.Id > 0)
                                 {
                                     await _local.MarkOrderAsSyncedAsync(offlineOrder.LocalId);

@@ -48,7 +48,7 @@ public sealed class SessionRenewalHandler : DelegatingHandler
                 StaffMembers = { staff },
                 SelectedStaff = staff,
                 IsShopConnected = true
-            }, renewal: false)
+            }, allowApplicationExit: false)
             {
                 Owner = Application.Current.MainWindow,
                 Title = "Session expired — sign in to continue"

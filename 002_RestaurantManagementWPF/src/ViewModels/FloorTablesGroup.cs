@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using RestaurantManagement.Shared.Models;
-using RestaurantManagement.Shared.DTOs;
 using RestaurantManagement.WPF.Services;
 
 namespace RestaurantManagement.WPF.ViewModels

@@ -296,7 +296,7 @@ public class MenuViewModel : BaseViewModel
                 {
                     InventoryItemId = ingredient.InventoryItemId,
                     Quantity = ingredient.Quantity,
-                    Unit = ingredient.Unit
+                    Unit = NormalizeRecipeUnit(ingredient.Unit)
                 });
             }
         }
