@@ -3,7 +3,7 @@ using System.Windows.Input;
 namespace RestaurantManagement.WPF.Helpers;
 
 /// <summary>
-/// RelayCommand for an asynchronous delegate; Execute starts the task and ExecuteAsync awaits it.
+/// RelayCommand for an asynchronous delegate, which Execute starts and awaits.
 /// </summary>
 public class AsyncRelayCommand : ICommand
 {
@@ -24,7 +24,5 @@ public class AsyncRelayCommand : ICommand
 
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
 
-    public async void Execute(object? parameter) => await ExecuteAsync(parameter);
-
-    public Task ExecuteAsync(object? parameter) => _execute(parameter);
+    public async void Execute(object? parameter) => await _execute(parameter);
 }

@@ -5,7 +5,7 @@ using RestaurantManagement.Shared.Models;
 namespace RestaurantManagement.WPF.Services;
 
 /// <summary>
-/// Pre-loads categories, menu items, their images and tables into the local cache, reporting
+/// Pre-loads categories, menu items, their images, tables and floors into the local cache, reporting
 /// progress as a message and a percentage from 10 to 100.
 /// </summary>
 public class DataSyncService
@@ -54,6 +54,8 @@ public class DataSyncService
 
             // 5. Floors
             onProgress?.Invoke("Loading floors...", 80);
+            var floors = await _apiService.GetFloorsAsync();
+            if (floors.Any()) await _localDbService.ReplaceAllAsync(floors);
 
             onProgress?.Invoke("Finalizing...", 100);
         }
