@@ -974,8 +974,9 @@ public sealed class Shop
     /// <summary>One row per day for the last <paramref name="days"/> days, oldest first, today last.</summary>
     public List<DailySalesModel> SalesSummary(int days, int? offset)
     {
-        var today = Today(offset);
-        return Enumerable.Range(0, Math.Clamp(days, 1, 366)).Select(i => Day(today.AddDays(i - Math.Clamp(days, 1, 366) + 1), offset)).ToList();
+        var count = Math.Clamp(days, 1, 366);
+        var first = Today(offset).AddDays(1 - count);
+        return Enumerable.Range(0, count).Select(i => Day(first.AddDays(i), offset)).ToList();
     }
 
     private IEnumerable<OrderModel> AllSales => _orders.Where(o => o.PaidAt is not null && o.Status != "Cancelled");
@@ -994,11 +995,15 @@ public sealed class Shop
         .OrderByDescending(t => t.Quantity).ThenByDescending(t => t.Revenue).ThenBy(t => t.ItemName)
         .Take(Math.Clamp(limit, 1, 100)).ToList();
 
-    public List<DailyMenuTotalModel> DailyMenuTotals(int? offset) => SalesOn(Today(offset), offset)
-        .SelectMany(o => o.OrderItems)
+    /// <summary>Sold lines per item name: quantity and sales, most sold first.</summary>
+    private static IEnumerable<(string Name, int Quantity, decimal Sales)> ByItem(IEnumerable<OrderItemModel> lines) => lines
         .GroupBy(i => i.MenuItemName)
-        .Select(g => new DailyMenuTotalModel { MenuItemName = g.Key, Quantity = g.Sum(i => i.Quantity), TotalAmount = g.Sum(i => i.Subtotal) })
-        .OrderByDescending(t => t.Quantity).ThenBy(t => t.MenuItemName).ToList();
+        .Select(g => (Name: g.Key, Quantity: g.Sum(i => i.Quantity), Sales: g.Sum(i => i.Subtotal)))
+        .OrderByDescending(t => t.Quantity).ThenBy(t => t.Name);
+
+    public List<DailyMenuTotalModel> DailyMenuTotals(int? offset) => ByItem(SalesOn(Today(offset), offset).SelectMany(o => o.OrderItems))
+        .Select(t => new DailyMenuTotalModel { MenuItemName = t.Name, Quantity = t.Quantity, TotalAmount = t.Sales })
+        .ToList();
 
     /// <summary>Per waiter over the last <paramref name="days"/> days: paid orders, distinct tables and revenue.</summary>
     public List<WaiterKpiModel> WaiterKpis(int days, int? offset)
@@ -1025,10 +1030,9 @@ public sealed class Shop
         var soldLines = SalesOn(today, offset).SelectMany(o => o.OrderItems).ToList();
         var counterOf = MenuItems.ToDictionary(m => m.Id, m => m.CounterId);
 
-        List<TodaySoldMenuItemModel> ItemsOf(IEnumerable<OrderItemModel> lines) => lines
-            .GroupBy(i => i.MenuItemName)
-            .Select(g => new TodaySoldMenuItemModel { MenuItemName = g.Key, Quantity = g.Sum(i => i.Quantity), Sales = g.Sum(i => i.Subtotal) })
-            .OrderByDescending(i => i.Quantity).ThenBy(i => i.MenuItemName).ToList();
+        List<TodaySoldMenuItemModel> ItemsOf(IEnumerable<OrderItemModel> lines) => ByItem(lines)
+            .Select(t => new TodaySoldMenuItemModel { MenuItemName = t.Name, Quantity = t.Quantity, Sales = t.Sales })
+            .ToList();
         TodayCounterTotalModel CounterTotal(string name, List<OrderItemModel> lines) => new()
         {
             CounterName = name, Quantity = lines.Sum(i => i.Quantity), Sales = lines.Sum(i => i.Subtotal), Items = ItemsOf(lines),

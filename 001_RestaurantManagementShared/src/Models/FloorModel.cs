@@ -1,5 +1,4 @@
 using SQLite;
-using RestaurantManagement.Shared;
 
 namespace RestaurantManagement.Shared.Models;
 
