@@ -40,6 +40,14 @@ public sealed class ApiHost : IAsyncDisposable
         return host;
     }
 
+    /// <summary>A started stand-in with the given staff member signed in, and the client's data service.</summary>
+    public static async Task<(ApiHost Api, HybridDataService Data)> StartSignedInAsync(int staffId, string pin)
+    {
+        var api = await StartAsync();
+        await SignInAsync(staffId, pin);
+        return (api, new HybridDataService());
+    }
+
     /// <summary>Signs in as LoginViewModel does after a good PIN.</summary>
     public static async Task<StaffModel> SignInAsync(int staffId, string pin)
     {

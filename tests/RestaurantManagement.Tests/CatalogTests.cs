@@ -9,17 +9,10 @@ namespace RestaurantManagement.Tests;
 /// </summary>
 public class CatalogTests
 {
-    private static async Task<(ApiHost Api, HybridDataService Data)> StartSignedInAsync()
-    {
-        var api = await ApiHost.StartAsync();
-        await ApiHost.SignInAsync(1, "1111");
-        return (api, new HybridDataService());
-    }
-
     [Fact]
     public async Task MenuDishWithRecipeCategoryAndCounterIsAddedEditedAndDeleted()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         var category = await data.CreateCategoryAsync(new CreateCategoryModel { Name = "Soups" });
         var counter = await data.CreateCounterAsync("Soup station");
@@ -52,7 +45,7 @@ public class CatalogTests
     [Fact]
     public async Task FloorsAndTablesAreAddedRenamedMovedAndDeleted()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         var floor = await data.CreateFloorAsync(new FloorModel { Name = "Rooftop" });
         var table = await data.CreateTableAsync(new CreateTableModel { TableNumber = 20, Capacity = 2, FloorId = floor!.Id });
@@ -73,7 +66,7 @@ public class CatalogTests
     [Fact]
     public async Task FloorWithTablesAndTableWithAnOpenOrderAreKept()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         await data.CreateOrderAsync(new CreateOrderModel { TableId = 2, OrderItems = [new CreateOrderItemModel { MenuItemId = 3, Quantity = 1 }] });
 
@@ -88,7 +81,7 @@ public class CatalogTests
     [Fact]
     public async Task ReservationIsAddedConfirmedAndDeleted()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         var when = DateTime.Today.AddDays(2).AddHours(19);
         var reservation = await data.CreateReservationAsync(new CreateReservationModel
@@ -107,7 +100,7 @@ public class CatalogTests
     [Fact]
     public async Task InventoryItemIsAddedEditedAdjustedShownOnTheMenuAndDeleted()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         var item = await data.CreateInventoryItemAsync(new UpdateInventoryModel
         {
@@ -137,7 +130,7 @@ public class CatalogTests
     [Fact]
     public async Task InventoryEditIsRefusedWhenTheStockChangedMeanwhile()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         var rice = (await data.GetInventoryAsync()).Single(i => i.Id == 3);
         await data.AdjustStockAsync(rice.Id, -1);
@@ -152,7 +145,7 @@ public class CatalogTests
     [Fact]
     public async Task ExpensesOfADateRangeAreAddedEditedAndDeleted()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         var today = DateTime.Today;
         var rent = await data.CreateShopExpenseAsync(new CreateShopExpenseModel { Description = "Rent", Category = "Rent", Amount = 300, ExpenseDate = today });
@@ -170,7 +163,7 @@ public class CatalogTests
     [Fact]
     public async Task SettingsAreSavedToTheApiAndReadBack()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         var settings = (await data.GetSettingsAsync())!;
         settings.ShopName = "Harbour Noodles";
@@ -190,7 +183,7 @@ public class CatalogTests
     [Fact]
     public async Task StaffMemberIsAddedEditedWithoutLosingThePinAndDeleted()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(1, "1111");
         await using var _ = api;
         var added = await data.CreateStaffAsync(new StaffModel { FullName = "Nina New", Role = "Cashier", PinCode = "7788", IsActive = true });
 

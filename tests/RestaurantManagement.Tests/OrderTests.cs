@@ -11,20 +11,13 @@ namespace RestaurantManagement.Tests;
 /// </summary>
 public class OrderTests
 {
-    private static async Task<(ApiHost Api, HybridDataService Data)> StartSignedInAsync(int staffId = 2, string pin = "2222")
-    {
-        var api = await ApiHost.StartAsync();
-        await ApiHost.SignInAsync(staffId, pin);
-        return (api, new HybridDataService());
-    }
-
     private static CreateOrderItemModel Line(int menuItemId, int quantity, bool foc = false) =>
         new() { MenuItemId = menuItemId, Quantity = quantity, IsFoc = foc };
 
     [Fact]
     public async Task TakeawayPaidThroughCheckoutIsCompletedWithReceiptTotalAndUsesTheRecipe()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(2, "2222");
         await using var _ = api;
 
         var order = await data.CreateOrderAsync(new CreateOrderModel
@@ -47,7 +40,7 @@ public class OrderTests
     [Fact]
     public async Task TableOrderIsEditedApprovedCheckedOutAndFreesTheTable()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(2, "2222");
         await using var _ = api;
         var order = await data.CreateOrderAsync(new CreateOrderModel { TableId = 1, Notes = "window", OrderItems = [Line(2, 1), Line(4, 1)] });
         Assert.Equal("Pending", order!.Status);
@@ -79,7 +72,7 @@ public class OrderTests
     [Fact]
     public async Task CheckoutWithAStaleRevisionAndCancellingAPaidOrderAreRefused()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(2, "2222");
         await using var _ = api;
         var order = await data.CreateOrderAsync(new CreateOrderModel { TableId = 2, OrderItems = [Line(2, 1)] });
         var seen = order!.Revision;
@@ -104,7 +97,7 @@ public class OrderTests
     [Fact]
     public async Task PayFirstTableOrderMovesTablesAndThePaidTableIsReleased()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(2, "2222");
         await using var _ = api;
         var unpaid = await data.CreateOrderAsync(new CreateOrderModel { TableId = 2, OrderItems = [Line(3, 1)] });
         var paid = await data.CreateOrderAsync(new CreateOrderModel
@@ -130,7 +123,7 @@ public class OrderTests
     [Fact]
     public async Task DashboardAndReportsAreComputedFromTodaysSalesAndExpenses()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(2, "2222");
         await using var _ = api;
         await ApiHost.SignInAsync(4, "4444");
         var waiterOrder = await data.CreateOrderAsync(new CreateOrderModel { TableId = 1, OrderItems = [Line(1, 2), Line(3, 1)] });
@@ -165,7 +158,7 @@ public class OrderTests
     [Fact]
     public async Task WaiterRequestIsApprovedAndItsKitchenTicketPrintedOnEachPrinterOnce()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(2, "2222");
         await using var _ = api;
         var settings = (await data.GetSettingsAsync())!;
         KitchenPrinterSettings.SetPrinterNames(settings, ["Grill", "Bar"]);
@@ -201,7 +194,7 @@ public class OrderTests
     [Fact]
     public async Task TicketOfACancelledOrderIsKeptForReview()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(2, "2222");
         await using var _ = api;
         var order = await data.CreateOrderAsync(new CreateOrderModel { TableId = 1, OrderItems = [Line(1, 1)] });
         var request = Assert.Single(await data.GetOrderNotificationsAsync());
@@ -221,7 +214,7 @@ public class OrderTests
     [Fact]
     public async Task AutoApproveSkipsTheRequestAndACheckoutRequestIsSettledByCheckout()
     {
-        var (api, data) = await StartSignedInAsync();
+        var (api, data) = await ApiHost.StartSignedInAsync(2, "2222");
         await using var _ = api;
         await data.SetAutoApproveAsync(true);
         var order = await data.CreateOrderAsync(new CreateOrderModel { TableId = 1, OrderItems = [Line(4, 1)] });
