@@ -92,6 +92,16 @@ public class RulesTests
     }
 
     [Fact]
+    public void HalfTypedPictureAddressShowsNoPicture()
+    {
+        ApiHost.PointClientAt($"http://127.0.0.1:{ApiHost.FreePort()}");
+        var cache = new ImageCacheService();
+
+        Assert.Equal(string.Empty, cache.GetLocalPath("https:"));
+        Assert.Equal(string.Empty, cache.GetLocalPath("http://"));
+    }
+
+    [Fact]
     public void SoldMenuCsvStartsWithShopAndQuotesAwkwardCells()
     {
         var report = new SoldMenuReportModel

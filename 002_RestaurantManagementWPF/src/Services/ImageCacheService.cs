@@ -142,6 +142,10 @@ public class ImageCacheService
         }
 
         var resolvedUrl = ResolveImageUrl(remoteUrl);
+        if (resolvedUrl.Length == 0)
+        {
+            return string.Empty;
+        }
 
         // Both the URL as given and its resolved form are keys, so a relative and an absolute
         // spelling of one image share a cache entry.
@@ -263,7 +267,8 @@ public class ImageCacheService
         // so resolve it against the API's base address.
         var baseUrl = new LocalSettingsService().GetApiBaseUrl().TrimEnd('/') + "/";
         var baseUri = new Uri(baseUrl);
-        return new Uri(baseUri, url.TrimStart('/')).ToString();
+        // A half-typed address such as "https:" joins to no URI and resolves to nothing.
+        return Uri.TryCreate(baseUri, url.TrimStart('/'), out var joined) ? joined.ToString() : string.Empty;
     }
 
     private string GetFileNameFromUrl(string url)
