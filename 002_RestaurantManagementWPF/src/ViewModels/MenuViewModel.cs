@@ -329,15 +329,16 @@ public class MenuViewModel : BaseViewModel
 
         dialog.ShowDialog();
         // Reload after the dialog closes, since categories may have been added, renamed or removed
-        // there.
+        // there. Clearing the lists makes the form's ComboBoxes push null into both ids, so they
+        // are kept and put back after the reload.
+        var categoryId = SelectedCategoryId;
+        var counterId = SelectedCounterId;
         await LoadDataAsync();
+        SelectedCounterId = counterId;
 
         // The chosen category is applied after the reload so it refers to a category present in
         // the refreshed list.
-        if (dialog.SelectedCategoryId.HasValue)
-        {
-            SelectedCategoryId = dialog.SelectedCategoryId.Value;
-        }
+        SelectedCategoryId = dialog.SelectedCategoryId ?? categoryId;
     }
 
     private async Task CreateCounterAsync()
