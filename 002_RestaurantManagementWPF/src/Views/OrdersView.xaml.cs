@@ -13,5 +13,12 @@ public partial class OrdersView : UserControl
         // context.
         Loaded += (_, _) => (DataContext as OrdersViewModel)?.StartAutoRefresh();
         Unloaded += (_, _) => (DataContext as OrdersViewModel)?.StopAutoRefresh();
+        // Navigating to Orders again keeps this view and hands it a new view model, so the
+        // refresh moves from the old one to the new one.
+        DataContextChanged += (_, e) =>
+        {
+            (e.OldValue as OrdersViewModel)?.StopAutoRefresh();
+            if (IsLoaded) (e.NewValue as OrdersViewModel)?.StartAutoRefresh();
+        };
     }
 }
