@@ -934,8 +934,11 @@ private async Task ReleasePaidTableAsync()
                 ErrorMessage = "Order placed, but the order list could not be refreshed: " + reloadEx.Message;
             }
 
-            // Table status may have changed to Occupied — refresh the table list.
+            // Table status may have changed to Occupied — refresh the table list. The reload clears
+            // ErrorMessage, so a print or reload failure from above is put back in front of its own.
+            var placeError = ErrorMessage;
             await LoadTablesAsync();
+            ErrorMessage = string.Join(" ", new[] { placeError, ErrorMessage }.Where(m => m.Length > 0));
         }
         catch (Exception ex)
         {
