@@ -55,6 +55,9 @@ public class OrderModel
     public string     CancellationReason { get; set; } = string.Empty;
     public decimal   InventoryCost { get; set; }
     public DateTime   CreatedAt    { get; set; }
+    /// <summary>CreatedAt, which the API sends in UTC, in this machine's time for list displays.</summary>
+    [Ignore]
+    public DateTime LocalCreatedAt => CreatedAt.ToLocalTime();
     public DateTime?  UpdatedAt    { get; set; }
     public string     Notes        { get; set; } = string.Empty;
 

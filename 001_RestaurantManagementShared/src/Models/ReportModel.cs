@@ -65,6 +65,8 @@ public class InventoryItemModel
 
     public string ImageUrl { get; set; } = string.Empty;
     public DateTime LastUpdated { get; set; }
+    /// <summary>LastUpdated, which the API sends in UTC, in this machine's time for list displays.</summary>
+    public DateTime LocalLastUpdated => LastUpdated.ToLocalTime();
     /// <summary>
     /// Stock exactly at the minimum already counts as low, e.g. 5 on hand with a minimum of 5.
     /// </summary>
