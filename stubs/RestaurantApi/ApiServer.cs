@@ -24,7 +24,8 @@ public static class ApiServer
 
     /// <summary>
     /// The configured app, not started. Without --urls (or ASPNETCORE_URLS) it listens on
-    /// http://localhost:5001, where the client looks by default.
+    /// http://localhost:5001. The client finds it only through the ConnectionString in its
+    /// settings.json, as the README shows.
     /// </summary>
     public static WebApplication Build(string[] args)
     {
