@@ -19,8 +19,9 @@ namespace RestaurantManagement.WPF.Helpers
             {
                 string localPath = _cacheService.GetLocalPath(remoteUrl);
                 // A positive integer parameter decodes the bitmap at that pixel width to save
-                // memory; otherwise the local path string is returned for WPF to convert.
-                if (int.TryParse(parameter as string, out int decodeWidth) && decodeWidth > 0)
+                // memory; otherwise the local path string is returned for WPF to convert. An
+                // address that resolves to nothing gives an empty path and so no picture.
+                if (localPath.Length > 0 && int.TryParse(parameter as string, out int decodeWidth) && decodeWidth > 0)
                 {
                     var image = new BitmapImage();
                     image.BeginInit();
