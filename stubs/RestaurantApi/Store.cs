@@ -405,12 +405,13 @@ public sealed class Shop
 
     public List<FloorModel> GetFloors() => Floors.OrderBy(f => f.Id).ToList();
 
+    private FloorModel Floor(int id) =>
+        Floors.FirstOrDefault(f => f.Id == id) ?? throw ApiException.NotFound($"Floor {id} was not found.");
+
     public FloorModel SaveFloor(int? id, FloorModel m)
     {
         var name = Required(m.Name, "Floor name");
-        var floor = id is int existing
-            ? Floors.FirstOrDefault(f => f.Id == existing) ?? throw ApiException.NotFound($"Floor {existing} was not found.")
-            : new FloorModel { Id = Next("floor") };
+        var floor = id is int existing ? Floor(existing) : new FloorModel { Id = Next("floor") };
         floor.Name = name;
         if (id is null) Floors.Add(floor);
         return floor;
@@ -418,7 +419,7 @@ public sealed class Shop
 
     public void DeleteFloor(int id)
     {
-        var floor = Floors.FirstOrDefault(f => f.Id == id) ?? throw ApiException.NotFound($"Floor {id} was not found.");
+        var floor = Floor(id);
         if (Tables.Any(t => t.FloorId == id))
             throw ApiException.Conflict($"Floor '{floor.Name}' still has tables. Move or delete them first.");
         Floors.Remove(floor);
