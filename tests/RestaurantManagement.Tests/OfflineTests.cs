@@ -85,10 +85,12 @@ public class OfflineTests
         await SyncQueueAsync(local);
         Assert.Single(await data.GetOrdersByTableAsync(2));
 
+        // A second offline order for a table that has another active order is held for review.
         await PlaceWhileOfflineAsync(2, 3);
         await SyncQueueAsync(local);
         Assert.Equal(uploaded.Id, Assert.Single(await data.GetOrdersByTableAsync(2)).Id);
-        Assert.Equal("", await local.GetPendingOrderSummaryAsync());
+        Assert.EndsWith($"needs review: Table {uploaded.TableNumber} already has active order #{uploaded.Id}.",
+            await local.GetPendingOrderSummaryAsync());
     }
 
     [Fact]

@@ -74,13 +74,13 @@ public class OfflineSyncWorker
 
                             var raceText = await response.Content.ReadAsStringAsync(ct);
                             // The server rejected a second active order on the same table; if that
-                            // table has an active order, this one is treated as synced.
+                            // table has another active order, this one is held for review, not uploaded.
                             if (raceText.Contains("idx_orders_no_duplicate_active_table_order", StringComparison.OrdinalIgnoreCase))
                             {
                                 var existing = await _api.HttpClient.GetFromJsonAsync<OrderModel>("api/sales/orders/active/" + order.TableId, ct);
                                 if (existing?.Id > 0)
                                 {
-                                    await _local.MarkOrderAsSyncedAsync(offlineOrder.LocalId);
+                                    await _local.BlockOrderAsync(offlineOrder.LocalId, $"Table {existing.TableNumber} already has active order #{existing.Id}.");
                                 }
                             }
                         }
