@@ -41,9 +41,9 @@ namespace RestaurantManagement.WPF.Views
             _settings = settings;
             DeliveryFeeLabel.Visibility = DeliveryFeeBox.Visibility = order.IsTakeaway ? Visibility.Visible : Visibility.Collapsed;
             _receiptService = new ReceiptService();
-            // Invariant culture here so the default rate round-trips through ParseAmount
+            // Current culture here, which ParseAmount tries first, so the default rate round-trips
             // regardless of the user's locale.
-            TaxBox.Text = settings.TaxRate.ToString(CultureInfo.InvariantCulture);
+            TaxBox.Text = settings.TaxRate.ToString(CultureInfo.CurrentCulture);
 
             if (_order.Status == "CheckoutRequested")
             {
