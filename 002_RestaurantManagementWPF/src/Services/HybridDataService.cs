@@ -419,6 +419,7 @@ public class HybridDataService : IDataService
     public async Task UpdateSettingsAsync(SettingModel settings)
     {
         await _api.UpdateSettingsAsync(settings);
+        await _local.ReplaceAllAsync(new[] { settings });
     }
 
     public async Task<List<StaffModel>> GetStaffAsync()
