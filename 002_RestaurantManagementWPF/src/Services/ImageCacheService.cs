@@ -211,9 +211,11 @@ public class ImageCacheService
         try
         {
             // Any failure, such as being offline or a bad response, falls back to the resolved URL
-            // so the image can still be shown remotely.
+            // so the image can still be shown remotely. The file is written beside its cache name
+            // and moved in whole, so a cut-short write is never taken for a cached image.
             var data = await _httpClient.GetByteArrayAsync(resolvedUrl);
-            await File.WriteAllBytesAsync(cachedPath, data);
+            await File.WriteAllBytesAsync(cachedPath + ".part", data);
+            File.Move(cachedPath + ".part", cachedPath, true);
             _urlToLocalPathMap.TryAdd(remoteUrl, cachedPath);
             _urlToLocalPathMap.TryAdd(resolvedUrl, cachedPath);
             return cachedPath;
