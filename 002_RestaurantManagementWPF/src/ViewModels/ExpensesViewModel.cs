@@ -215,7 +215,7 @@ public class ExpensesViewModel : BaseViewModel
             }
 
             // Read before ResetForm, which sets IsEditing to false.
-            SuccessMessage = IsEditing ? "Expense updated." : "Expense added.";
+            SuccessMessage = IsEditing && SelectedExpense != null ? "Expense updated." : "Expense added.";
             ResetForm();
             // Reload runs while IsLoading is still true; LoadExpensesAsync sets it false itself,
             // before this finally runs again.
