@@ -39,7 +39,7 @@ public class LoginViewModel : BaseViewModel
         get => _shopName;
         set 
         {
-            // ConnectCommand is enabled only for a non-empty shop name, so it is re-evaluated on
+            // ConnectCommand is enabled only for a non-blank shop name, so it is re-evaluated on
             // every change.
             SetProperty(ref _shopName, value);
             ((AsyncRelayCommand)ConnectCommand).NotifyCanExecuteChanged();
@@ -94,7 +94,7 @@ public class LoginViewModel : BaseViewModel
         _shopName = _localSettingsService.GetLastShopId();
         StaffMembers = new ObservableCollection<StaffModel>();
 
-        ConnectCommand = new AsyncRelayCommand(async _ => await ConnectShopAsync(), _ => !string.IsNullOrEmpty(ShopName));
+        ConnectCommand = new AsyncRelayCommand(async _ => await ConnectShopAsync(), _ => !string.IsNullOrWhiteSpace(ShopName));
         LoginCommand = new AsyncRelayCommand(async _ => await LoginAsync(), _ => CanLogin());
         KeypadCommand = new RelayCommand(ExecuteKeypad);
         ClearCommand = new RelayCommand(_ => Pin = string.Empty);
@@ -102,7 +102,7 @@ public class LoginViewModel : BaseViewModel
 
     private async Task ConnectShopAsync()
     {
-        if (string.IsNullOrEmpty(ShopName)) return;
+        if (string.IsNullOrWhiteSpace(ShopName)) return;
 
         IsLoading = true;
         ErrorMessage = string.Empty;
