@@ -598,11 +598,13 @@ public class MenuViewModel : BaseViewModel
                         var tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".png");
                         await File.WriteAllBytesAsync(tempFile, bytes);
                         
-                        var url = await _dataService.UploadImageAsync(tempFile);
-                        if (!string.IsNullOrEmpty(url)) ItemImageUrl = url;
-                        // The temp file is removed only after a successful upload; a failure
-                        // leaves it behind.
-                        try { File.Delete(tempFile); } catch { }
+                        // The temp file is removed whether the upload succeeded or failed.
+                        try
+                        {
+                            var url = await _dataService.UploadImageAsync(tempFile);
+                            if (!string.IsNullOrEmpty(url)) ItemImageUrl = url;
+                        }
+                        finally { try { File.Delete(tempFile); } catch { } }
                     }
                 }
                 catch (Exception ex) { ErrorMessage = $"Failed to process image: {ex.Message}"; }
