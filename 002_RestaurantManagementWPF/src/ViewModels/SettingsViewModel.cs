@@ -90,8 +90,9 @@ public class SettingsViewModel : BaseViewModel
                 KitchenPrinters.Add(option);
             }
         }
-        catch
+        catch (Exception ex)
         {
+            ErrorMessage = $"Printers could not be listed: {ex.Message}";
         }
     }
 
@@ -192,10 +193,12 @@ public class SettingsViewModel : BaseViewModel
             }
 
             // Selected printers are written into Settings before anything is saved, so both the
-            // local file and the server receive them.
-            KitchenPrinterSettings.SetPrinterNames(
-                Settings,
-                KitchenPrinters.Where(printer => printer.IsSelected).Select(printer => printer.Name));
+            // local file and the server receive them. With no printers listed the stored choice is
+            // kept.
+            if (KitchenPrinters.Count > 0)
+                KitchenPrinterSettings.SetPrinterNames(
+                    Settings,
+                    KitchenPrinters.Where(printer => printer.IsSelected).Select(printer => printer.Name));
 
             // The URL is checked and normalized before the local save, so an invalid address is
             // never stored.
