@@ -126,7 +126,9 @@ public partial class CategoryWindow : Window, System.ComponentModel.INotifyPrope
 
         try
         {
-            var updated = await _dataService.UpdateCategoryAsync(SelectedCategory.Id, new CreateCategoryModel { Name = name });
+            // The row is held before the call, so a row selected while it awaits is not renamed.
+            var category = SelectedCategory;
+            var updated = await _dataService.UpdateCategoryAsync(category.Id, new CreateCategoryModel { Name = name });
             if (updated == null)
             {
                 ErrorMessage = "Failed to rename category.";
@@ -134,7 +136,7 @@ public partial class CategoryWindow : Window, System.ComponentModel.INotifyPrope
             }
 
             // The row object is edited in place, so the grid is refreshed to re-read its text.
-            SelectedCategory.Name = updated.Name;
+            category.Name = updated.Name;
             SelectedCategoryId = updated.Id;
             CategoriesGrid.Items.Refresh();
             ErrorMessage = string.Empty;
@@ -174,9 +176,11 @@ public partial class CategoryWindow : Window, System.ComponentModel.INotifyPrope
         try
         {
             // The row is removed only after the service call returns. If it throws, the list and
-            // selection stay as they were.
-            await _dataService.DeleteCategoryAsync(SelectedCategory.Id);
-            Categories.Remove(SelectedCategory);
+            // selection stay as they were. The row is held before the call, so a row selected
+            // while it awaits is not the one removed.
+            var category = SelectedCategory;
+            await _dataService.DeleteCategoryAsync(category.Id);
+            Categories.Remove(category);
             SelectedCategory = null;
             SelectedCategoryId = null;
             CategoryName = string.Empty;
