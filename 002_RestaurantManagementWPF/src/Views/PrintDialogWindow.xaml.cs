@@ -99,10 +99,11 @@ namespace RestaurantManagement.WPF.Views
             var printerOptions = new List<string> { "(Default Printer)" };
             try
             {
-                var server = new System.Printing.LocalPrintServer();
+                // Only the names are kept, so the server and each queue are released at once.
+                using var server = new System.Printing.LocalPrintServer();
                 foreach (var queue in server.GetPrintQueues(
                     new[] { System.Printing.EnumeratedPrintQueueTypes.Local, System.Printing.EnumeratedPrintQueueTypes.Connections }))
-                    printerOptions.Add(queue.FullName);
+                    using (queue) printerOptions.Add(queue.FullName);
             }
             catch { }
             FrontPrinterCombo.ItemsSource = printerOptions;
