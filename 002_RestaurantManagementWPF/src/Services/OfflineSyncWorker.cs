@@ -74,7 +74,8 @@ public class OfflineSyncWorker
 
                             var raceText = await response.Content.ReadAsStringAsync(ct);
                             // The server rejected a second active order on the same table; if that
-                            // table has another active order, this one is held for review, not uploaded.
+                            // table has another active order, this one is held for review, not
+                            // uploaded.
                             if (raceText.Contains("idx_orders_no_duplicate_active_table_order", StringComparison.OrdinalIgnoreCase))
                             {
                                 var existing = await _api.HttpClient.GetFromJsonAsync<OrderModel>("api/sales/orders/active/" + order.TableId, ct);

@@ -1111,7 +1111,8 @@ private async Task ReleasePaidTableAsync()
 
             // The receipt is printed only when checkout returns a completed order. The detail view
             // closes only after the finally block has cleared IsLoading. An exception from
-            // checkout, or no completed order returned, skips the close and reaches the outer catch.
+            // checkout, or no completed order returned, skips the close and reaches the outer
+            // catch.
             if (dialog.CheckedOut)
             {
                 IsLoading = true;
@@ -1120,7 +1121,7 @@ private async Task ReleasePaidTableAsync()
                     var completed = await _dataService.CheckoutOrderAsync(order.Id, dialog.CheckoutDetails)
                         ?? throw new InvalidOperationException("Checkout could not be confirmed. Refresh the order before retrying.");
 
-                    if (dialog.PrintAfterCheckout && completed is not null)
+                    if (dialog.PrintAfterCheckout)
                         dialog.PrintReceipt(completed);
 
                     SuccessMessage = $"Order #{order.Id} completed.";
