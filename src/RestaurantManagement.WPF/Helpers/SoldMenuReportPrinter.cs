@@ -70,10 +70,10 @@ public static class SoldMenuReportPrinter
             grid.Measure(new Size(contentWidth, double.PositiveInfinity));
             return grid;
         }
-        void Add(UIElement element, double left, double element_y)
+        void Add(UIElement element, double left, double top)
         {
             // Only valid after NewPage has created a page.
-            FixedPage.SetLeft(element, left); FixedPage.SetTop(element, element_y); page!.Children.Add(element);
+            FixedPage.SetLeft(element, left); FixedPage.SetTop(element, top); page!.Children.Add(element);
         }
         NewPage();
         foreach (var row in report.Rows)

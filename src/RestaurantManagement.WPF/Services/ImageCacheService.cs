@@ -74,13 +74,13 @@ internal static class ImageUploadOptimizer
         image.Freeze();
 
         // PNG sources stay PNG to keep alpha; everything else becomes JPEG at quality 82.
-        var hasTransparency = decoder.CodecInfo?.MimeTypes?.Contains("image/png", StringComparison.OrdinalIgnoreCase) == true;
-        BitmapEncoder encoder = hasTransparency
+        var isPng = decoder.CodecInfo?.MimeTypes?.Contains("image/png", StringComparison.OrdinalIgnoreCase) == true;
+        BitmapEncoder encoder = isPng
             ? new PngBitmapEncoder()
             : new JpegBitmapEncoder { QualityLevel = 82 };
         encoder.Frames.Add(BitmapFrame.Create(image));
 
-        var target = Path.Combine(System.IO.Path.GetTempPath(), $"versa-upload-{Guid.NewGuid():N}.{(hasTransparency ? "png" : "jpg")}");
+        var target = Path.Combine(System.IO.Path.GetTempPath(), $"versa-upload-{Guid.NewGuid():N}.{(isPng ? "png" : "jpg")}");
         try
         {
             using (var output = File.Create(target))

@@ -74,9 +74,9 @@ public class LocalSettingsService
         try
         {
             if (!File.Exists(LoginPreferencesFile)) return string.Empty;
-            var values = JsonSerializer.Deserialize<LoginPreferences>(File.ReadAllText(LoginPreferencesFile), JsonOptions);
+            var preferences = JsonSerializer.Deserialize<LoginPreferences>(File.ReadAllText(LoginPreferencesFile), JsonOptions);
             // Any missing, unreadable or malformed file yields an empty string.
-            return values?.LastShopId?.Trim() ?? string.Empty;
+            return preferences?.LastShopId?.Trim() ?? string.Empty;
         }
         catch { return string.Empty; }
     }

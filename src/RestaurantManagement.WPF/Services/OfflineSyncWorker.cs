@@ -72,11 +72,11 @@ public class OfflineSyncWorker
                                 if (error?.Details?.Id > 0) { await _local.MarkOrderAsSyncedAsync(offlineOrder.LocalId); continue; }
                             }
 
-                            var raceText = await response.Content.ReadAsStringAsync(ct);
+                            var responseText = await response.Content.ReadAsStringAsync(ct);
                             // The server rejected a second active order on the same table; if that
                             // table has another active order, this one is held for review, not
                             // uploaded.
-                            if (raceText.Contains("idx_orders_no_duplicate_active_table_order", StringComparison.OrdinalIgnoreCase))
+                            if (responseText.Contains("idx_orders_no_duplicate_active_table_order", StringComparison.OrdinalIgnoreCase))
                             {
                                 var existing = await _api.HttpClient.GetFromJsonAsync<OrderModel>("api/sales/orders/active/" + order.TableId, ct);
                                 if (existing?.Id > 0)

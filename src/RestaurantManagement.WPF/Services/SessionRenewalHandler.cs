@@ -19,20 +19,20 @@ public sealed class SessionRenewalHandler : DelegatingHandler
     // Background syncs stay quiet instead of prompting for a new session.
     private static readonly AsyncLocal<bool> Background = new();
 
-    private sealed class PromptScope : IDisposable
+    private sealed class QuietScope : IDisposable
     {
         private readonly bool _previous = Background.Value;
         /// <summary>
         /// Scopes nest: disposing restores the previous flag, not false, and AsyncLocal keeps it to
         /// the current async flow.
         /// </summary>
-        public PromptScope() => Background.Value = true;
+        public QuietScope() => Background.Value = true;
         public void Dispose() => Background.Value = _previous;
     }
 
     private readonly Func<Task<bool>> _renew;
 
-    public static IDisposable BackgroundScope() => new PromptScope();
+    public static IDisposable BackgroundScope() => new QuietScope();
 
     public SessionRenewalHandler(Func<Task<bool>>? renew = null) =>
         _renew = renew ?? ShowLoginAsync;

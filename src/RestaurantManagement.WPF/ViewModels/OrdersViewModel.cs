@@ -356,7 +356,7 @@ public class OrdersViewModel : BaseViewModel
         ErrorMessage = string.Empty;
         try
         {
-            var createOrder = new CreateOrderModel
+            var model = new CreateOrderModel
             {
                 TableId = IsTakeaway ? null : SelectedTable?.Id,
                 IsTakeaway = IsTakeaway,
@@ -370,7 +370,7 @@ public class OrdersViewModel : BaseViewModel
                     SpecialInstructions = e.SpecialInstructions
                 }).ToList()
             };
-            PrintDialogWindow? takeawayCheckout = null;
+            PrintDialogWindow? checkoutDialog = null;
             if (IsTakeaway || PayFirst)
             {
                 var settings = await _dataService.GetSettingsAsync() ?? throw new InvalidOperationException("Could not load checkout settings.");
@@ -387,20 +387,20 @@ public class OrdersViewModel : BaseViewModel
                         SpecialInstructions = e.SpecialInstructions
                     }).ToList()
                 };
-                takeawayCheckout = new PrintDialogWindow(draft, settings, PayFirst) { Owner = Application.Current.MainWindow, Title = PayFirst ? "Pay first" : "Takeaway checkout" };
-                takeawayCheckout.ShowDialog();
-                if (!takeawayCheckout.CheckedOut) return;
-                createOrder.Checkout = takeawayCheckout.CheckoutDetails;
+                checkoutDialog = new PrintDialogWindow(draft, settings, PayFirst) { Owner = Application.Current.MainWindow, Title = PayFirst ? "Pay first" : "Takeaway checkout" };
+                checkoutDialog.ShowDialog();
+                if (!checkoutDialog.CheckedOut) return;
+                model.Checkout = checkoutDialog.CheckoutDetails;
             }
              // The draft is cleared and the list reloaded only after the server accepts the order.
              // If the call throws, the draft stays so staff can retry.
-             var createdOrder = await _dataService.CreateOrderAsync(createOrder);
+             var createdOrder = await _dataService.CreateOrderAsync(model);
             CancelNewOrder();
             await LoadDataAsync();
             // Kitchen printing is offered only for pay-first orders that reached the server.
             // Orders with the "Offline" status have no server copy to print yet. A kitchen print
             // failure does not undo the saved order.
-            if (createdOrder != null && createdOrder.Status != "Offline" && createOrder.PayFirst &&
+            if (createdOrder != null && createdOrder.Status != "Offline" && model.PayFirst &&
                 MessageBox.Show("Print this new order to the kitchen?", "Kitchen print", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 try
@@ -411,14 +411,14 @@ public class OrdersViewModel : BaseViewModel
                 }
                 catch (Exception ex) { ErrorMessage = "Order saved, but kitchen printing failed: " + ex.Message; }
             }
-            if (takeawayCheckout?.PrintAfterCheckout == true && createdOrder != null)
+            if (checkoutDialog?.PrintAfterCheckout == true && createdOrder != null)
             {
                 // Offline orders cannot be printed yet, so staff are told to print after sync
                 // rather than recreate the order.
                 if (createdOrder.Status == "Offline") ErrorMessage = "Takeaway saved offline. After it syncs, open the completed order to print its invoice.";
                 else
                 {
-                    try { takeawayCheckout.PrintReceipt(createdOrder); }
+                    try { checkoutDialog.PrintReceipt(createdOrder); }
                     catch (Exception ex) { ErrorMessage = $"Order #{createdOrder.Id} is completed, but printing failed: {ex.Message}. Reprint from Orders; do not create it again."; }
                 }
             }
