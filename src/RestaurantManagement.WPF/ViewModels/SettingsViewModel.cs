@@ -119,7 +119,7 @@ public class SettingsViewModel : BaseViewModel
         // Caps the selection at five: a sixth tick is undone at once. Setting IsSelected to false
         // raises this handler again, but that call exits because the option is no longer selected.
         if (option.IsSelected &&
-            KitchenPrinters.Count(printer => printer.IsSelected) > 5)
+            KitchenPrinters.Count(printer => printer.IsSelected) > KitchenPrinterSettings.MaximumPrinters)
         {
             option.IsSelected = false;
             ErrorMessage = "You can select up to 5 kitchen printers.";

@@ -153,7 +153,7 @@ namespace RestaurantManagement.WPF.Views
             // white background; the printed one keeps the service's own layout.
             _receiptDoc = _receiptService.GenerateReceipt(order, _settings);
             var previewDoc = _receiptService.GenerateReceipt(order, _settings);
-            previewDoc.PageWidth = 280;
+            previewDoc.PageWidth = ReceiptService.ReceiptWidth;
             previewDoc.Background = System.Windows.Media.Brushes.White;
             PreviewViewer.Document = previewDoc;
         }
@@ -237,11 +237,11 @@ namespace RestaurantManagement.WPF.Views
         {
             if (sender is not CheckBox { DataContext: KitchenPrinterChoice printer } checkBox) return;
             printer.IsSelected = checkBox.IsChecked == true;
-            if (printer.IsSelected && _kitchenPrinters.Count(printer => printer.IsSelected) > 5)
+            if (printer.IsSelected && _kitchenPrinters.Count(choice => choice.IsSelected) > KitchenPrinterSettings.MaximumPrinters)
             {
                 printer.IsSelected = false;
                 checkBox.IsChecked = false;
-                MessageBox.Show($"You can select up to {5} kitchen printers.",
+                MessageBox.Show($"You can select up to {KitchenPrinterSettings.MaximumPrinters} kitchen printers.",
                     "Kitchen Printing", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
