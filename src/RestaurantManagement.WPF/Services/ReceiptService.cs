@@ -38,7 +38,7 @@ namespace RestaurantManagement.WPF.Services
         /// </summary>
         private static Paragraph MakePara(
             string text,
-            double fontSize = 10.8,
+            double fontSize = BodyFontSize,
             bool bold = false,
             TextAlignment align = TextAlignment.Left)
         {
@@ -48,7 +48,7 @@ namespace RestaurantManagement.WPF.Services
 
             if (bold)
             {
-                ((Bold)run).FontSize = fontSize;
+                run.FontSize = fontSize;
             }
 
             Paragraph p = new Paragraph(run);
@@ -67,7 +67,7 @@ namespace RestaurantManagement.WPF.Services
         {
             // A 1.4-high black Border is used because a FlowDocument has no horizontal rule block;
             // its width matches the content column.
-            BlockUIContainer separator = new BlockUIContainer(new Border
+            return new BlockUIContainer(new Border
             {
                 Width = ContentWidth,
                 Height = 1.4,
@@ -77,7 +77,6 @@ namespace RestaurantManagement.WPF.Services
             {
                 Margin = new Thickness(0, 7, 0, 7)
             };
-            return separator;
         }
 
         public FlowDocument GenerateReceipt(OrderModel order, SettingModel settings, bool isKitchen = false)
@@ -102,8 +101,8 @@ namespace RestaurantManagement.WPF.Services
                     // still prints without it.
                     try
                     {
-                        ImageCacheService _cacheService = new ImageCacheService();
-                        string localLogoPath = _cacheService.GetLocalPath(settings.LogoUrl);
+                        ImageCacheService cacheService = new ImageCacheService();
+                        string localLogoPath = cacheService.GetLocalPath(settings.LogoUrl);
                         Image logo = new Image
                         {
                             Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(localLogoPath, UriKind.RelativeOrAbsolute)),
@@ -313,14 +312,14 @@ doc.Blocks.Add(shopNameParagraph);
 
         public void Print(FlowDocument doc, string printerName)
         {
-            PrintDialog pd = new PrintDialog();
+            PrintDialog printDialog = new PrintDialog();
             // With no printer name the dialog's default queue is used; no dialog is shown.
             if (!string.IsNullOrEmpty(printerName))
             {
                 try
                 {
                     var server = new LocalPrintServer();
-                    pd.PrintQueue = server.GetPrintQueue(printerName);
+                    printDialog.PrintQueue = server.GetPrintQueue(printerName);
                 }
                 catch (Exception ex)
                 {
@@ -338,7 +337,7 @@ doc.Blocks.Add(shopNameParagraph);
             doc.PagePadding = new Thickness(LeftPadding, 10, RightPadding, 10);
             doc.ColumnWidth = ContentWidth;
             IDocumentPaginatorSource idpSource = doc;
-            pd.PrintDocument(idpSource.DocumentPaginator, "Receipt");
+            printDialog.PrintDocument(idpSource.DocumentPaginator, "Receipt");
         }
     }
 }
