@@ -54,14 +54,14 @@ public class ApiService
     }
 
     /// <summary>
-    /// Trailing slash trimmed so the value can prefix a path or form part of the submission key,
-    /// with the same server always giving the same text.
-    /// </summary>
-    /// <summary>
     /// The client with the shop and session handlers, for callers that post raw requests.
     /// </summary>
     public HttpClient HttpClient => _httpClient;
 
+    /// <summary>
+    /// Trailing slash trimmed so the value can prefix a path or form part of the submission key,
+    /// with the same server always giving the same text.
+    /// </summary>
     public string BaseAddress => _httpClient.BaseAddress?.ToString().TrimEnd('/') ?? "https://restaurant-api.example";
 
     public async Task<DashboardModel?> GetDashboardAsync()
@@ -325,8 +325,7 @@ public class ApiService
 
     private static string GetBaseAddress()
     {
-        var settingsService = new LocalSettingsService();
-        return settingsService.GetApiBaseUrl();
+        return new LocalSettingsService().GetApiBaseUrl();
     }
 
     public async Task<OrderModel?> AddOrderItemAsync(int orderId, CreateOrderItemModel model)

@@ -42,7 +42,7 @@ public class LoginViewModel : BaseViewModel
             // ConnectCommand is enabled only for a non-blank shop name, so it is re-evaluated on
             // every change.
             SetProperty(ref _shopName, value);
-            ((AsyncRelayCommand)ConnectCommand).NotifyCanExecuteChanged();
+            ConnectCommand.NotifyCanExecuteChanged();
         }
     }
     
@@ -56,7 +56,7 @@ public class LoginViewModel : BaseViewModel
             if (value.Length <= 4)
             {
                 SetProperty(ref _pin, value);
-                ((AsyncRelayCommand)LoginCommand).NotifyCanExecuteChanged();
+                LoginCommand.NotifyCanExecuteChanged();
             }
         }
     }

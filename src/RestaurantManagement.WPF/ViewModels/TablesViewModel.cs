@@ -1060,9 +1060,8 @@ private async Task ReleasePaidTableAsync()
         try
         {
             // Refresh the order (in case the server has it with latest state)
-            var refreshed = await _dataService.GetOrderByIdAsync(order.Id);
             // If the refresh returns null, the order passed in is used as it stands.
-            order = refreshed ?? order;
+            order = await _dataService.GetOrderByIdAsync(order.Id) ?? order;
             if (order.Status == "Cancelled")
             {
                 ErrorMessage = "Cancelled orders cannot be checked out.";

@@ -10,11 +10,11 @@ public partial class CategoryWindow : Window, System.ComponentModel.INotifyPrope
 {
     private readonly IDataService _dataService;
 
+    public ObservableCollection<CategoryModel> Categories { get; }
     /// <summary>
     /// Holds the chosen id for the caller to read after the dialog closes. It is null after a
     /// delete or when "use" is clicked with nothing selected.
     /// </summary>
-    public ObservableCollection<CategoryModel> Categories { get; }
     public int? SelectedCategoryId { get; private set; }
 
     private CategoryModel? _selectedCategory;
